@@ -12,7 +12,7 @@ using Shopify.Client.Types.Mutations;
 using Shopify.Client.Types.MutationsResults;
 using Shopify.Client.Types.ProductVariants;
 using Shopify.Client.Types.Products;
-using Shopify.Client.Types.Transactions;
+using static Shopify.Client.Types.Transactions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
