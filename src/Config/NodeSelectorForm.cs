@@ -22,10 +22,7 @@ namespace Shopify.Config
             this.context = context;
         }
 
-        public string Path
-        {
-            get { return this.treeViewOrder.SelectedNode?.Tag as string; }
-        }
+        public string Path { get; private set; }
 
         private void NodeSelectorForm_Load(object sender, EventArgs ea)
         {
@@ -65,7 +62,8 @@ namespace Shopify.Config
 
         private void treeViewOrder_AfterSelect(object sender, TreeViewEventArgs e)
         {
-            this.buttonOK.Enabled = e.Node != null;
+            this.Path = e.Node?.Tag as string;
+            this.buttonOK.Enabled = this.Path != null;
         }
     }
 }
