@@ -1159,7 +1159,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
 
                             sum_of_discounted_items_total += unit_discount * pos.quantity;
 
-                            pos.OriginalPrice = pos.Price;
+                            pos.OriginalPrice = new Price() { price_net = pos.Price.price_net, price_gross = pos.Price.price_gross, vat_rate = pos.Price.vat_rate };
                             if (context.order_prices == Context.OrderPrices.IncludingTax)
                             {
                                 pos.Price.price_gross -= Math.Round(unit_discount, 2);

@@ -33,6 +33,8 @@ namespace Shopify.Tests
                 Assert.Equal(new[] { 23m, 8m, 23m }, order.Positions.Select(p => p.Price.vat_rate));
                 Assert.Equal(90m, order.Positions[0].Price.price_gross);
                 Assert.Equal(73.17m, order.Positions[0].Price.price_net);
+                Assert.Equal(100m, order.Positions[0].OriginalPrice.price_gross);
+                Assert.Equal(81.30m, order.Positions[0].OriginalPrice.price_net);
                 Assert.Equal(20m, order.Positions[2].Price.price_gross);
                 Assert.Equal(10m, order.total_discount);
             }
