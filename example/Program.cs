@@ -66,7 +66,11 @@ static class Program
             case "products": return client.GetProductList();
             case "orders": return client.GetOrderList(a.Length > 0 ? a[0].Split(',') : null, a.Length > 1 ? int.Parse(a[1]) : 0);
             case "order-statuses": return client.GetOrderStatuses();
-            case "orders-by-id": return client.GetOrdersById(a.Select(long.Parse).ToList());
+            case "orders-by-id":
+                var imported = client.GetOrdersById(a.Select(long.Parse).ToList());
+                if (context.fulfill_orders_after_import)
+                    imported.Orders.ForEach(o => client.TryFulfillOrder(o.id));
+                return imported;
             case "order": return client.GetOrder(long.Parse(a[0]));
             case "payment-methods": return client.GetPaymentMethods();
             case "shipping-methods": return client.GetShippingMethods(a.Length > 0 ? int.Parse(a[0]) : context.get_shipping_methods_limit);
