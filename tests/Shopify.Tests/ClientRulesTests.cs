@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Shopify.Tests
 {
-    // The rules product jobs rest on, and their error paths.
-    public class ProductRulesTests
+    // The rules the product and list jobs rest on, and their error paths.
+    public class ClientRulesTests
     {
         static Product Promoted(string symbol, decimal promotion)
         {
@@ -89,6 +89,16 @@ namespace Shopify.Tests
                 shop.Client.Open();
                 Assert.Contains("401", Assert.Throws<Exception>(() => shop.Client.Test()).Message);
                 Assert.Contains("HTTP 401", Assert.ThrowsAny<Exception>(() => shop.Client.UpdateProducts_Bulk(new[] { ShopJobsTests.NewProduct("X-1", 1m, 1m) }, true, false, false)).Message);
+            }
+        }
+
+        [Fact]
+        public void Calls_wait_for_the_shop_call_bucket_instead_of_overflowing_it()
+        {
+            using (var shop = new TestShop())
+            {
+                for (int i = 0; i < 42; i++)
+                    shop.Client.Test();
             }
         }
 

@@ -84,7 +84,7 @@ namespace Shopify.Tests
         [Fact]
         public void Missing_addresses_fall_back_and_an_unknown_order_lands_in_Errors()
         {
-            using (var shop = new TestShop("ShopifyVatIdNoteFieldName=NIP", "ShopifyCompanyEntityName=Firma"))
+            using (var shop = new TestShop("ShopifyVatIdNoteFieldName=NIP"))
             {
                 var result = shop.Client.GetOrdersById(new long[] { 9999, 1002, 1005, 1001 });
 

@@ -43,9 +43,13 @@ namespace Shopify.Tests
                     }
                 };
                 timer.Start();
-                ((Button)page.Controls.Find("buttonTest", true)[0]).PerformClick();
-                timer.Stop();
+                var button = (Button)page.Controls.Find("buttonTest", true)[0];
+                button.PerformClick();
                 Assert.Equal("Sukces", caption);
+                page.Controls.Find("textBoxShopifyPassword", true)[0].Text = "wrong";
+                button.PerformClick();
+                timer.Stop();
+                Assert.Equal("Błąd", caption);
             }
         }
 
@@ -245,6 +249,7 @@ namespace Shopify.Tests
                 Assert.All(fulfillments, f => Assert.Equal("NR-77", (string)f["tracking_number"]));
                 Assert.All(fulfillments, f => Assert.Equal("DPD", (string)f["tracking_company"]));
                 Assert.Equal("fulfilled", (string)shop.Client.GetOrder(1002)["order"]["fulfillment_status"]);
+                Assert.False(shop.Client.SetOrderShippingNumber(9999, "NR-77", "DPD").success);
             }
         }
 
