@@ -104,8 +104,7 @@ namespace FakeShop
                 while (listener.IsListening)
                 {
                     try { Serve(listener.GetContext()); }
-                    catch (Exception) when (!listener.IsListening) { }
-                    catch (HttpListenerException) { }
+                    catch (Exception) { } // the listener closed, or a client dropped its connection
                 }
             }) { IsBackground = true }.Start();
         }

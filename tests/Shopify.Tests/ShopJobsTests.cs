@@ -21,7 +21,7 @@ namespace Shopify.Tests
         }
 
         [Fact]
-        public void Connection_test_passes_and_the_Testuj_button_reports_success()
+        public void Connection_test_passes_and_the_Testuj_button_reports_success_or_the_error()
         {
             using (var shop = new TestShop())
             using (var form = new Form())
