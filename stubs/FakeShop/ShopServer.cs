@@ -101,10 +101,13 @@ namespace FakeShop
             listener.Start();
             new Thread(() =>
             {
-                while (listener.IsListening)
+                while (true)
                 {
-                    try { Serve(listener.GetContext()); }
-                    catch (Exception) { } // the listener closed, or a client dropped its connection
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); }
+                    catch (Exception) { return; } // stopped
+                    try { Serve(context); }
+                    catch (Exception) { } // the client dropped its connection
                 }
             }) { IsBackground = true }.Start();
         }
