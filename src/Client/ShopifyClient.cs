@@ -27,14 +27,14 @@ namespace Shopify.Client
         private Context context;
         private RestClient client;
 
-        private static Locations _Locations;
+        private static Dictionary<string, Locations> _Locations = new Dictionary<string, Locations>();
         private Locations Locations
         {
             get {
-                if (_Locations == null)
+                if (!_Locations.ContainsKey(context.shop_url))
                     GetLocations();
 
-                return _Locations;
+                return _Locations[context.shop_url];
             }
         }
 
@@ -78,7 +78,17 @@ namespace Shopify.Client
             new IdNamePair("voided", "Unieważnione")
         };
 
-        private static List<SkuMapping> skuMapping = new List<SkuMapping>();
+        private static Dictionary<string, List<SkuMapping>> skuMappings = new Dictionary<string, List<SkuMapping>>();
+        private List<SkuMapping> skuMapping
+        {
+            get {
+                if (!skuMappings.ContainsKey(context.shop_url))
+                    skuMappings[context.shop_url] = new List<SkuMapping>();
+
+                return skuMappings[context.shop_url];
+            }
+            set { skuMappings[context.shop_url] = value; }
+        }
         private class SkuMapping
         {
             public SkuMapping(string sku, long product_id, long variant_id, long inventory_id)
@@ -1569,7 +1579,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
 
         private void GetLocations()
         {
-            _Locations = Request<Locations>("locations.json");
+            _Locations[context.shop_url] = Request<Locations>("locations.json");
         }
 
         public CommandResult SetOrderShippingNumber(long order_id, string shipping_number, string provider)

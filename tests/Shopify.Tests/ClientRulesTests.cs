@@ -55,6 +55,23 @@ namespace Shopify.Tests
         }
 
         [Fact]
+        public void Two_shops_in_one_process_keep_their_own_sku_map_and_locations()
+        {
+            using (var first = new TestShop())
+            using (var second = new TestShop())
+            {
+                first.Client.GetProductList();
+                first.Client.UpdateProduct(ShopJobsTests.NewProduct("TS-RED-M", 1m, 6m), true, false, false, false, false);
+                second.Server.Shop["locations"][0]["id"] = 111;
+                second.Variant(301)["sku"] = "TS-OLD";
+                second.Variant(302)["sku"] = "TS-RED-M";
+
+                Assert.Equal("201 / 302", second.Client.UpdateProduct(ShopJobsTests.NewProduct("TS-RED-M", 1m, 8m), true, false, false, false, false));
+                Assert.Equal(8, second.Available(402, 111));
+            }
+        }
+
+        [Fact]
         public void A_refused_quantity_fails_every_product_of_its_batch()
         {
             using (var shop = new TestShop())

@@ -2,6 +2,7 @@ using FakeShop;
 using Newtonsoft.Json.Linq;
 using Shopify.Client;
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -27,11 +28,8 @@ namespace Shopify.Tests
             Server.Start();
             SettingsFile.Write(new[] { "ShopifyShopUrl=" + Server.Url, "ShopifyApiKey=demo-api-key", "ShopifyPassword=demo-api-password" }
                 .Concat(settings).ToArray());
-            foreach (var name in new[] { "skuMapping", "_Locations" })
-            {
-                var cache = typeof(ShopifyClient).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
-                cache.SetValue(null, name == "skuMapping" ? Activator.CreateInstance(cache.FieldType) : null);
-            }
+            foreach (var name in new[] { "skuMappings", "_Locations" })
+                ((IDictionary)typeof(ShopifyClient).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             Context = new Context(StorePlatform.Shopify, true);
             Client = new ShopifyClient(Context);
             Client.Open();
