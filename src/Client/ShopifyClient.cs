@@ -219,7 +219,7 @@ namespace Shopify.Client
                         long variant_id = node.GetIdAsLong();
                         long inventory_id = node.inventoryItem?.GetIdAsLong() ?? 0;
 
-                        skuMapping.Add(new SkuMapping(sku, product_id, variant_id, inventory_id) { exists = true });
+                        skuMapping.Add(new SkuMapping(node.sku, product_id, variant_id, inventory_id) { exists = true });
                     }
                 }
                 else

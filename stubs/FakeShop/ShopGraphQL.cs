@@ -138,16 +138,23 @@ namespace FakeShop
             };
         }
 
-        // productVariants(first, query): the query's sku:'…' terms, joined by OR, pick the variants.
+        // productVariants(first, query): the query's sku:'…' terms, joined by OR, pick the variants. As
+        // in the shop's search, a term matches every SKU that holds all its words, so TS-RED also
+        // finds TS-RED-M.
         private JToken ProductVariants(JObject args)
         {
             var skus = Regex.Matches((string)args["query"] ?? "", @"sku:(?:'((?:[^'\\]|\\.)*)'|(\S+))").Cast<Match>()
                 .Select(m => m.Groups[1].Success ? Regex.Replace(m.Groups[1].Value, @"\\(.)", "$1") : m.Groups[2].Value).ToList();
-            var variants = Variants.Where(v => skus.Count == 0 || skus.Any(s => String.Equals(s, (string)v["sku"], StringComparison.OrdinalIgnoreCase)));
+            var variants = Variants.Where(v => skus.Count == 0 || skus.Any(s => Words(s).All(Words((string)v["sku"]).Contains)));
             return new JObject
             {
                 ["edges"] = new JArray(variants.Take((int?)args["first"] ?? 50).Select(v => new JObject { ["node"] = VariantNode(v) }))
             };
+        }
+
+        private static List<string> Words(string text)
+        {
+            return Regex.Split((text ?? "").ToLowerInvariant(), @"\W+").Where(w => w.Length > 0).ToList();
         }
 
         private JToken ProductVariantsBulkUpdate(JObject args)

@@ -94,6 +94,7 @@ namespace Shopify.Tests
             {
                 var unknown = Assert.Throws<KeyNotFoundException>(() => shop.Client.UpdateProduct(ShopJobsTests.NewProduct("NOPE", 1m, 1m), true, true, true, true, true));
                 Assert.Equal("W sklepie nie istnieje produkt o symbolu 'NOPE'", unknown.Message);
+                Assert.Throws<KeyNotFoundException>(() => shop.Client.UpdateProduct(ShopJobsTests.NewProduct("TS-RED", 1m, 1m), false, true, false, false, false));
                 Assert.Equal("Pusty symbol produktu", Assert.Throws<Exception>(() => shop.Client.CreateProduct(ShopJobsTests.NewProduct(" ", 1m, 1m))).Message);
 
                 var empty = ShopJobsTests.NewProduct("", 1m, 1m);
