@@ -1626,11 +1626,9 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                     {
                         fulfillment = new
                         {
-                            line_items_by_fulfillment_order = new[]{
-                                    new {
-                                    fulfillment_order_id = fullfillment_orders.fulfillment_orders.FirstOrDefault().id
-                                }
-                            },
+                            line_items_by_fulfillment_order = fullfillment_orders.fulfillment_orders
+                                .Where(fo => fo.line_items.Any(li => li.fulfillable_quantity > 0))
+                                .Select(fo => new { fulfillment_order_id = fo.id }).ToArray(),
                             notify_customer = true,
                             tracking_info = new
                             {

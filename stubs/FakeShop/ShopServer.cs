@@ -2,8 +2,9 @@
 // with an in-memory store seeded from a JSON file in Shopify's own field names. It answers only the
 // calls the plug-in makes, over REST (/admin/api/{version}/...) and GraphQL (ShopGraphQL.cs), with
 // HTTP Basic auth of api_key:api_password, the REST leaky bucket (40 calls, leaking 2 a second) and
-// page_info paging. Simplifications: inventory items live on their variants, and each order has one
-// fulfillment order that shares the order's id and its line items' ids.
+// page_info paging. Simplifications: inventory items live on their variants, and an order's lines
+// are in the fulfillment orders that the seed lists for it (fulfillment_orders), the rest in one that
+// shares the order's id; fulfillment order lines share their line items' ids.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -406,20 +407,35 @@ namespace FakeShop
             return o;
         }
 
+        // The fulfillment orders of an order as OrderOut shows it, each with its lines.
+        private List<Tuple<long, List<JObject>>> FulfillmentOrdersOf(JObject order)
+        {
+            var lines = order["line_items"].Children<JObject>().ToList();
+            var split = Of("fulfillment_orders").Where(fo => (long)fo["order_id"] == (long)order["id"])
+                .Select(fo => Tuple.Create((long)fo["id"], lines.Where(l => fo["line_item_ids"].Any(id => (long)id == (long)l["id"])).ToList())).ToList();
+            var rest = lines.Where(l => !split.Any(fo => fo.Item2.Contains(l))).ToList();
+            if (rest.Any())
+                split.Add(Tuple.Create((long)order["id"], rest));
+            return split;
+        }
+
         private JToken FulfillmentOrders(Call call)
         {
             var order = OrderOut(Find("orders", call.Id));
-            var lines = new JArray(order["line_items"].Select(l => new JObject
-            {
-                ["id"] = l["id"],
-                ["line_item_id"] = l["id"],
-                ["quantity"] = l["quantity"],
-                ["fulfillable_quantity"] = l["fulfillable_quantity"]
-            }));
-            string status = Has(order, "cancelled_at") ? "cancelled" : lines.Any(l => (int)l["fulfillable_quantity"] > 0) ? "open" : "closed";
             return new JObject
             {
-                ["fulfillment_orders"] = new JArray(new JObject { ["id"] = order["id"], ["order_id"] = order["id"], ["status"] = status, ["line_items"] = lines })
+                ["fulfillment_orders"] = new JArray(FulfillmentOrdersOf(order).Select(fo =>
+                {
+                    var lines = new JArray(fo.Item2.Select(l => new JObject
+                    {
+                        ["id"] = l["id"],
+                        ["line_item_id"] = l["id"],
+                        ["quantity"] = l["quantity"],
+                        ["fulfillable_quantity"] = l["fulfillable_quantity"]
+                    }));
+                    string status = Has(order, "cancelled_at") ? "cancelled" : lines.Any(l => (int)l["fulfillable_quantity"] > 0) ? "open" : "closed";
+                    return new JObject { ["id"] = fo.Item1, ["order_id"] = order["id"], ["status"] = status, ["line_items"] = lines };
+                }))
             };
         }
 
@@ -431,11 +447,13 @@ namespace FakeShop
             JObject order = null;
             foreach (JObject group in input["line_items_by_fulfillment_order"].Children<JObject>())
             {
-                order = OrderOut(Find("orders", (long)group["fulfillment_order_id"]));
+                long id = (long)group["fulfillment_order_id"];
+                order = Of("orders").Select(OrderOut).FirstOrDefault(o => FulfillmentOrdersOf(o).Any(fo => fo.Item1 == id)) ?? throw new ShopError(404, "Not Found");
+                var foLines = FulfillmentOrdersOf(order).First(fo => fo.Item1 == id).Item2;
                 var wanted = (group["fulfillment_order_line_items"] as JArray)?.Children<JObject>().ToList();
-                if (wanted?.Any(w => !order["line_items"].Any(l => (long)l["id"] == (long)w["id"])) == true)
+                if (wanted?.Any(w => !foLines.Any(l => (long)l["id"] == (long)w["id"])) == true)
                     throw new ShopError(422, "Invalid fulfillment order line item id.");
-                foreach (JObject line in order["line_items"].Children<JObject>())
+                foreach (JObject line in foLines)
                 {
                     int fulfillable = (int)line["fulfillable_quantity"];
                     var asked = wanted?.FirstOrDefault(w => (long)w["id"] == (long)line["id"]);

@@ -249,6 +249,8 @@ namespace Shopify.Tests
                 Assert.All(fulfillments, f => Assert.Equal("NR-77", (string)f["tracking_number"]));
                 Assert.All(fulfillments, f => Assert.Equal("DPD", (string)f["tracking_company"]));
                 Assert.Equal("fulfilled", (string)shop.Client.GetOrder(1002)["order"]["fulfillment_status"]);
+                Assert.True(shop.Client.SetOrderShippingNumber(1005, "NR-78", "DPD").success);
+                Assert.Equal("fulfilled", (string)shop.Client.GetOrder(1005)["order"]["fulfillment_status"]);
                 Assert.False(shop.Client.SetOrderShippingNumber(9999, "NR-77", "DPD").success);
             }
         }
