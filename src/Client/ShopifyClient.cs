@@ -952,7 +952,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
 
                     // płatności
                     var transactions = this.Request<GetForOrder>(String.Format("orders/{0}/transactions.json", shopify_order.id))?.transactions?
-                        .Where(t => String.Compare(t.status, "success", true) == 0 && t.test == false)?
+                        .Where(t => String.Compare(t.status, "success", true) == 0 && t.test == false && (t.kind == "sale" || t.kind == "capture"))?
                         .OrderBy(t => t.created_at);
 
                     if (transactions != null && transactions.Any())

@@ -184,6 +184,7 @@ namespace Shopify.Tests
                 Assert.Equal("Przelewy24", order.payment_method);
                 Assert.Equal(239m, order.payment_amount);
                 Assert.Equal("p24-1001", order.payment_id);
+                Assert.Equal(30m, shop.Client.GetOrdersById(new long[] { 1003 }).Orders.Single().payment_amount);
                 Assert.Equal("Firma Sp. z o.o.", order.CustomerPayment.name);
                 Assert.Equal("PL5260250274", order.CustomerPayment.vat_id);
                 Assert.Equal("ul. Długa 1 PL5260250274", order.CustomerPayment.address);
