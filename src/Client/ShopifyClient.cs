@@ -434,6 +434,7 @@ namespace Shopify.Client
             var skus_to_update = GetProductsBySKU(products.Where(p => !string.IsNullOrWhiteSpace(p.symbol)).Select(p => p.symbol));
 
             List<Dictionary<string, object>> bulk_update = new List<Dictionary<string, object>>();
+            List<Product> bulk_update_products = new List<Product>(); // produkt lokalny każdej pozycji bulk_update, aby przy błędzie oznaczyć go jako niepowodzenie
             List<Types.Mutations.UpdateInventoryLevels> bulk_update_stock = new List<Types.Mutations.UpdateInventoryLevels>();
 
             foreach (Product product in products)
@@ -541,6 +542,7 @@ namespace Shopify.Client
                         if (condition_product.Count > 1)
                         {
                             bulk_update.Add(condition_product);
+                            bulk_update_products.Add(product);
                         }
                     }
                 }
@@ -584,6 +586,18 @@ namespace Shopify.Client
                     batch.AppendLine("}");
 
                     var results = graphql.Execute<UpdateProducts>(batch.ToString()); 
+                    if (results?.data != null)
+                    {
+                        foreach (var updated in results.data.Where(d => d.Value?.userErrors?.Any() == true))
+                        {
+                            var affected_product = bulk_update_products[int.Parse(updated.Key.Substring("updateProduct".Length))];
+                            foreach (var targeted_result in ret.Where(r => r.id == affected_product.local_id))
+                            {
+                                targeted_result.success = false;
+                                targeted_result.message = String.Join(". ", updated.Value.userErrors.Select(e => e.message).Distinct());
+                            }
+                        }
+                    }
                 }
             }
             if (bulk_update_stock.Any())

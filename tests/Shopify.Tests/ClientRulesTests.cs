@@ -72,7 +72,7 @@ namespace Shopify.Tests
         }
 
         [Fact]
-        public void A_refused_quantity_fails_every_product_of_its_batch()
+        public void A_refused_quantity_fails_every_product_of_its_batch_and_a_refused_price_its_product()
         {
             using (var shop = new TestShop())
             {
@@ -84,6 +84,9 @@ namespace Shopify.Tests
                 Assert.All(results, r => Assert.False(r.success));
                 Assert.All(results, r => Assert.Equal("The specified inventory item could not be found.", r.message));
                 Assert.Equal(10, shop.Available(403, 101));
+                var refused = shop.Client.UpdateProducts_Bulk(new[] { ShopJobsTests.NewProduct("POSTER-1", 1m, 5m) }, false, true, false).Single();
+                Assert.False(refused.success);
+                Assert.Equal("Product does not exist", refused.message);
             }
         }
 

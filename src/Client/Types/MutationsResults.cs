@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
 
 namespace Shopify.Client.Types.MutationsResults
 {
@@ -77,9 +78,15 @@ namespace Shopify.Client.Types.MutationsResults
         }
     }
 
-    // productVariantsBulkUpdate under aliases; nothing of the answer is read.
+    // productVariantsBulkUpdate under the aliases updateProduct{N}, N the item's index in the bulk update.
     public class UpdateProducts : MutationResult
     {
+        public Dictionary<string, Payload> data { get; set; }
+
+        public class Payload
+        {
+            public UserError[] userErrors { get; set; }
+        }
     }
 
     public class UpdateInventoryLevels : MutationResult
