@@ -467,7 +467,9 @@ namespace Shopify.Client
                             var inventory_items = prds_skus.Where(ri => ri.sku == remote_item.sku).Select(ri => ri.inventory_id).Distinct();
                             foreach (long inventory_id in inventory_items)
                             {
-                                foreach (long location_id in Locations.locations.Select(l => l.id).Distinct())
+                                foreach (long location_id in Locations.locations
+                                    .Where(l => l.active && (context.only_these_locations?.Any() != true || context.only_these_locations.Contains(l.id)))
+                                    .Select(l => l.id).Distinct())
                                 {
                                     var inventory_mutation = new Types.Mutations.UpdateInventoryLevels()
                                     {

@@ -48,6 +48,7 @@ namespace Shopify.Tests
             using (var shop = new TestShop("ShopifyOnlyTheseLocations=102"))
             {
                 shop.Client.UpdateProduct(ShopJobsTests.NewProduct("TS-RED-M", 1m, 9m), true, false, false, false, false);
+                shop.Client.UpdateProducts_Bulk(new[] { ShopJobsTests.NewProduct("TS-RED-M", 1m, 9m) }, true, false, false);
 
                 Assert.Equal(5, shop.Available(401, 101));
                 Assert.Equal(2, shop.Available(401, 102));
