@@ -1054,7 +1054,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                     }
 
                     // wczytanie niestandardowych pól
-                    TryFetchCustomerFromAttributes(ship_to, shopify_order);
+                    TryFetchCustomerFromAttributes(invoice_to, shopify_order);
 
                     // odbiorca
                     Customer payment_from = new Customer();

@@ -66,6 +66,17 @@ namespace Shopify.Tests
         }
 
         [Fact]
+        public void Note_attributes_named_in_the_settings_fill_the_payer()
+        {
+            using (var shop = new TestShop("ShopifyAddressEntityName=Adres"))
+            {
+                var payer = shop.Client.GetOrdersById(new long[] { 1001 }).Orders.Single().CustomerPayment;
+
+                Assert.Equal("ul. Długa 1 lok. 4", payer.address);
+            }
+        }
+
+        [Fact]
         public void Presentment_money_gives_the_customer_currency_amounts()
         {
             using (var shop = new TestShop("ShopifyUsePresentmentMoney=True"))
