@@ -52,11 +52,16 @@ namespace Shopify.Client {
 
             if (value is string s) return QuoteString(s);
             if (value is bool b) return b.ToString().ToLowerInvariant();
+            if (value is DateTime || value is DateTimeOffset)
+                return QuoteString(((IFormattable)value).ToString("o",
+                    System.Globalization.CultureInfo.InvariantCulture));
+            if (value is Guid || value is char) return QuoteString(value.ToString());
 
+            // Enum -> bare enum literal
             var t = value.GetType();
             if (t.GetTypeInfo().IsEnum)
-                return QuoteString(Convert.ToString(value,
-                    System.Globalization.CultureInfo.InvariantCulture));
+                return Convert.ToString(value,
+                    System.Globalization.CultureInfo.InvariantCulture);
 
             if (IsNumeric(t))
                 return Convert.ToString(value,

@@ -1,4 +1,5 @@
 using Shopify.Client;
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
@@ -21,6 +22,9 @@ namespace Shopify.Tests
                 ["compareAtPrice"] = null,
                 ["taxable"] = true,
                 ["mode"] = Context.ProductQuantityUpdateMode.on_hand,
+                ["at"] = new DateTime(2026, 12, 1, 10, 30, 0, DateTimeKind.Utc),
+                ["key"] = new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"),
+                ["sign"] = 'x',
                 ["variants"] = new List<Dictionary<string, object>> { new Dictionary<string, object> { ["id"] = 7L } },
                 ["input"] = new { quantity = 3 }
             };
@@ -29,7 +33,8 @@ namespace Shopify.Tests
             Thread.CurrentThread.CurrentCulture = culture;
 
             Assert.Equal("productId: \"gid://shopify/Product/1\", note: \"a \\\"b\\\"\\n\\\\c\", price: 12.5, "
-                + "compareAtPrice: null, taxable: true, mode: \"on_hand\", variants: [{ id: 7 }], input: { quantity: 3 }",
+                + "compareAtPrice: null, taxable: true, mode: on_hand, at: \"2026-12-01T10:30:00.0000000Z\", "
+                + "key: \"0f8fad5b-d9cb-469f-a165-70867728950e\", sign: \"x\", variants: [{ id: 7 }], input: { quantity: 3 }",
                 serialized);
         }
 
