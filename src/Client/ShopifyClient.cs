@@ -803,7 +803,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
 
                         pi.symbol = inventory.sku;
                         pi.id = variant.id;
-                        pi.is_variant = product.variants.Count() > 0 ? true : false;
+                        pi.is_variant = product.variants.Count() > 1 ? true : false;
                         if (pi.is_variant)
                         {
                             pi.parent_id = product.id;
