@@ -810,7 +810,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                             pi.model = product.id.ToString();
                         }
 
-                        if (product.title != variant.title && !String.IsNullOrEmpty(variant.title))
+                        if (product.title != variant.title && !String.IsNullOrEmpty(variant.title) && variant.title != "Default Title")
                         {
                             pi.name = product.title + " - " + variant.title;
                         }

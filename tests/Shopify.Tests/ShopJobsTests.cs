@@ -144,6 +144,7 @@ namespace Shopify.Tests
 
                 Assert.Equal(new[] { "TS-RED-M", "TS-BLUE-M", "MUG-1", "POSTER-1" }, list.Select(p => p.symbol));
                 Assert.Equal("Koszulka - Niebieska", list[1].name);
+                Assert.Equal("Kubek", list[2].name);
                 Assert.Equal(201, list[1].parent_id);
                 shop.Server.Shop["products"][0]["variants"][0]["sku"] = "RENAMED";
                 Assert.Equal("201 / 301", shop.Client.UpdateProduct(NewProduct("TS-RED-M", 1m, 1m), false, false, true, false, false));
