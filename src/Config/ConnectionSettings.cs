@@ -146,12 +146,14 @@ namespace Shopify.Config
 
                 // The selector gets a context built from the current, possibly unsaved,
                 // credentials.
-                NodeSelectorForm form = new NodeSelectorForm(context);
-                if (form.ShowDialog(this) == DialogResult.OK)
+                using (NodeSelectorForm form = new NodeSelectorForm(context))
                 {
-                    // The text box is overwritten only when the dialog closes with OK. Cancelling
-                    // keeps the previous value.
-                    this.textBoxShopifyVatIdField.Text = form.Path;
+                    if (form.ShowDialog(this) == DialogResult.OK)
+                    {
+                        // The text box is overwritten only when the dialog closes with OK. Cancelling
+                        // keeps the previous value.
+                        this.textBoxShopifyVatIdField.Text = form.Path;
+                    }
                 }
             }
             catch (Exception e)
