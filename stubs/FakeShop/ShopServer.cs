@@ -448,8 +448,10 @@ namespace FakeShop
             foreach (JObject group in input["line_items_by_fulfillment_order"].Children<JObject>())
             {
                 long id = (long)group["fulfillment_order_id"];
-                order = Of("orders").Select(OrderOut).FirstOrDefault(o => FulfillmentOrdersOf(o).Any(fo => fo.Item1 == id)) ?? throw new ShopError(404, "Not Found");
-                var foLines = FulfillmentOrdersOf(order).First(fo => fo.Item1 == id).Item2;
+                var found = Of("orders").Select(OrderOut).SelectMany(o => FulfillmentOrdersOf(o).Select(fo => new { order = o, lines = fo.Item2, id = fo.Item1 }))
+                    .FirstOrDefault(fo => fo.id == id) ?? throw new ShopError(404, "Not Found");
+                order = found.order;
+                var foLines = found.lines;
                 var wanted = (group["fulfillment_order_line_items"] as JArray)?.Children<JObject>().ToList();
                 if (wanted?.Any(w => !foLines.Any(l => (long)l["id"] == (long)w["id"])) == true)
                     throw new ShopError(422, "Invalid fulfillment order line item id.");
