@@ -131,10 +131,10 @@ namespace Shopify.Client
             if (String.IsNullOrWhiteSpace(product.symbol))
                 throw new Exception("Pusty symbol produktu");
 
-            var prds_skus_1 = skuMapping
+            var prds_skus = skuMapping
                 .Where(m => string.Compare(product.symbol, m.sku, StringComparison.CurrentCultureIgnoreCase) == 0 && m.exists);
-            if (prds_skus_1.Any())
-                throw new Exception("Istnieje już produkt o symbolu '" + product.symbol + "' " + "(#" + string.Join(", ", prds_skus_1.Select(e => e.inventory_id)) + ")");
+            if (prds_skus.Any())
+                throw new Exception("Istnieje już produkt o symbolu '" + product.symbol + "' " + "(#" + string.Join(", ", prds_skus.Select(e => e.inventory_id)) + ")");
 
             var condition = new Types.Products.CreateProduct();
             condition.product.title = product.name;
@@ -332,7 +332,7 @@ namespace Shopify.Client
             if (prds_skus == null || !prds_skus.Any())
                 throw new KeyNotFoundException("W sklepie nie istnieje produkt o symbolu '" + product.symbol + "'");
 
-            foreach (var skus in prds_skus)
+            foreach (var remote_item in prds_skus)
             {
                 Dictionary<string, object> condition_variants_update = new Dictionary<string, object>();
                 Dictionary<string, object> condition_product_update = new Dictionary<string, object>();
@@ -375,7 +375,7 @@ namespace Shopify.Client
 
                 if (update_stock)
                 {
-                    condition_stock_update["inventory_item_id"] = skus.inventory_id;
+                    condition_stock_update["inventory_item_id"] = remote_item.inventory_id;
                     condition_stock_update["available"] = Math.Round(product.quantity ?? 0, 0);
                 }
 
@@ -390,14 +390,14 @@ namespace Shopify.Client
 
                 if (condition_variants_update.Any())
                 {
-                    condition_variants_update["id"] = skus.variant_id;
-                    this.Request<object>(String.Format("variants/{0}.json", skus.variant_id), Method.PUT, new { variant = condition_variants_update });
+                    condition_variants_update["id"] = remote_item.variant_id;
+                    this.Request<object>(String.Format("variants/{0}.json", remote_item.variant_id), Method.PUT, new { variant = condition_variants_update });
                 }
 
                 if (condition_product_update.Any())
                 {
-                    condition_product_update["id"] = skus.product_id;
-                    this.Request<object>(String.Format("products/{0}.json", skus.product_id), Method.PUT, new { product = condition_product_update });
+                    condition_product_update["id"] = remote_item.product_id;
+                    this.Request<object>(String.Format("products/{0}.json", remote_item.product_id), Method.PUT, new { product = condition_product_update });
                 }
 
                 if (condition_stock_update.Count > 1)
@@ -418,7 +418,7 @@ namespace Shopify.Client
                     }
                 }
 
-                ret.Add(String.Format("{0} / {1}", skus.product_id, skus.variant_id));
+                ret.Add(String.Format("{0} / {1}", remote_item.product_id, remote_item.variant_id));
             }
 
             return string.Join(";, ", ret);
@@ -919,7 +919,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
 
                     var shopify_order = jOrder?.ToObject<Types.Orders.GetOrder>()?.order;
 
-                    bool _set_country_from_customer_address = String.IsNullOrEmpty(context.vat_id_field) ? false
+                    bool vat_id_in_address2 = String.IsNullOrEmpty(context.vat_id_field) ? false
                         : context.vat_id_field.EndsWith("address2");
 
                     if (shopify_order == null)
@@ -996,7 +996,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                     invoice_to.last_name = billing_address.last_name;
                     invoice_to.name = billing_address.company;
 
-                    if (_set_country_from_customer_address)
+                    if (vat_id_in_address2)
                     {
                         invoice_to.address = (billing_address.address1 ?? "").Replace("  ", " ");
                     }
@@ -1019,87 +1019,87 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                         invoice_to.vat_id = GetNoteAttributeByName(context.vat_id_note_field_name, shopify_order);
                     }
 
-                    Customer ship_to = new Customer();
+                    Customer default_customer = new Customer();
 
                     if (shopify_order.customer.default_address != null)
                     {
-                        ship_to.id = shopify_order.customer.id.ToString();
-                        ship_to.first_name = shopify_order.customer.default_address.first_name;
-                        ship_to.last_name = shopify_order.customer.default_address.last_name;
-                        ship_to.name = shopify_order.customer.default_address.company;
-                        if (_set_country_from_customer_address)
+                        default_customer.id = shopify_order.customer.id.ToString();
+                        default_customer.first_name = shopify_order.customer.default_address.first_name;
+                        default_customer.last_name = shopify_order.customer.default_address.last_name;
+                        default_customer.name = shopify_order.customer.default_address.company;
+                        if (vat_id_in_address2)
                         {
-                            ship_to.address = (shopify_order.customer.default_address.address1 ?? "").Replace("  ", " ");
+                            default_customer.address = (shopify_order.customer.default_address.address1 ?? "").Replace("  ", " ");
                         }
                         else
                         {
-                            ship_to.address = (shopify_order.customer.default_address.address1 + " " + shopify_order.customer.default_address.address2).Replace("  ", " ");
+                            default_customer.address = (shopify_order.customer.default_address.address1 + " " + shopify_order.customer.default_address.address2).Replace("  ", " ");
                         }
-                        ship_to.postcode = shopify_order.customer.default_address.zip;
-                        ship_to.city = shopify_order.customer.default_address.city;
+                        default_customer.postcode = shopify_order.customer.default_address.zip;
+                        default_customer.city = shopify_order.customer.default_address.city;
 
-                        ship_to.country_iso_code = shopify_order.customer.default_address.country_code;
-                        ship_to.phone = shopify_order.customer.default_address.phone ?? shopify_order.customer.phone;
-                        ship_to.email = shopify_order.customer.email;
+                        default_customer.country_iso_code = shopify_order.customer.default_address.country_code;
+                        default_customer.phone = shopify_order.customer.default_address.phone ?? shopify_order.customer.phone;
+                        default_customer.email = shopify_order.customer.email;
 
                     }
 
                     if (!String.IsNullOrEmpty(context.vat_id_field))
                     {
-                        ship_to.vat_id = jOrder.SelectToken(context.vat_id_field)?.ToString();
+                        default_customer.vat_id = jOrder.SelectToken(context.vat_id_field)?.ToString();
                     }
                     else
                     {
-                        ship_to.vat_id = GetNoteAttributeByName(context.vat_id_note_field_name, shopify_order);
+                        default_customer.vat_id = GetNoteAttributeByName(context.vat_id_note_field_name, shopify_order);
                     }
 
                     // wczytanie niestandardowych pól
                     TryFetchCustomerFromAttributes(invoice_to, shopify_order);
 
                     // odbiorca
-                    Customer payment_from = new Customer();
+                    Customer ship_to = new Customer();
 
-                    payment_from.id = shopify_order.customer.id.ToString();
+                    ship_to.id = shopify_order.customer.id.ToString();
                     if (shopify_order.shipping_address != null)
                     {
-                        payment_from.first_name = shopify_order.shipping_address.first_name;
-                        payment_from.last_name = shopify_order.shipping_address.last_name;
-                        payment_from.name = shopify_order.shipping_address.company;
+                        ship_to.first_name = shopify_order.shipping_address.first_name;
+                        ship_to.last_name = shopify_order.shipping_address.last_name;
+                        ship_to.name = shopify_order.shipping_address.company;
 
 
-                        if (_set_country_from_customer_address)
+                        if (vat_id_in_address2)
                         {
-                            payment_from.address = (shopify_order.shipping_address.address1 ?? "").Replace("  ", " ");
+                            ship_to.address = (shopify_order.shipping_address.address1 ?? "").Replace("  ", " ");
                         }
                         else
                         {
-                            payment_from.address = (shopify_order.shipping_address.address1 + " " + shopify_order.shipping_address.address2).Replace("  ", " ");
+                            ship_to.address = (shopify_order.shipping_address.address1 + " " + shopify_order.shipping_address.address2).Replace("  ", " ");
                         }
-                        payment_from.postcode = shopify_order.shipping_address.zip;
-                        payment_from.city = shopify_order.shipping_address.city;
+                        ship_to.postcode = shopify_order.shipping_address.zip;
+                        ship_to.city = shopify_order.shipping_address.city;
 
-                        payment_from.country_iso_code = shopify_order.shipping_address.country_code;
-                        payment_from.phone = shopify_order.shipping_address.phone ?? shopify_order.customer.phone ?? shopify_order.customer.default_address?.phone;
-                        payment_from.email = shopify_order.customer.email;
+                        ship_to.country_iso_code = shopify_order.shipping_address.country_code;
+                        ship_to.phone = shopify_order.shipping_address.phone ?? shopify_order.customer.phone ?? shopify_order.customer.default_address?.phone;
+                        ship_to.email = shopify_order.customer.email;
 
                     }
 
 
                     if (String.IsNullOrEmpty(invoice_to.first_name) && String.IsNullOrEmpty(invoice_to.last_name))
                     {
-                        invoice_to.first_name = payment_from.first_name;
-                        invoice_to.last_name = payment_from.last_name;
+                        invoice_to.first_name = ship_to.first_name;
+                        invoice_to.last_name = ship_to.last_name;
                     }
 
                     order.CustomerPayment = invoice_to;
-                    order.CustomerShipping = payment_from;
+                    order.CustomerShipping = ship_to;
 
 
                     if (order.CustomerShipping.IsEmpty())
-                        order.CustomerShipping = invoice_to.IsEmpty() ? ship_to : invoice_to;
+                        order.CustomerShipping = invoice_to.IsEmpty() ? default_customer : invoice_to;
 
                     if (order.CustomerPayment.IsEmpty())
-                        order.CustomerPayment = payment_from.IsEmpty() ? ship_to : payment_from;
+                        order.CustomerPayment = ship_to.IsEmpty() ? default_customer : ship_to;
 
 
                     if (String.IsNullOrEmpty(context.want_invoice_entity_name))
@@ -1393,9 +1393,9 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                     {
                         var list_item = new OrderListItem();
 
-                        string unpaid_display = order.email;
+                        string customer_name = order.email;
                         if (!String.IsNullOrEmpty(order.customer?.first_name) && !String.IsNullOrEmpty(order.customer?.last_name))
-                            unpaid_display = order.customer.first_name + " " + order.customer.last_name + " (" + order.email + ")";
+                            customer_name = order.customer.first_name + " " + order.customer.last_name + " (" + order.email + ")";
 
                         list_item.id = order.id;
                         list_item.sub_id = order.name;
@@ -1424,7 +1424,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                         }
 
                         list_item.Status = status;
-                        list_item.customer_name = unpaid_display;
+                        list_item.customer_name = customer_name;
                         list_item.date = order.created_at;
 
                         list_item.currency = order.currency;
@@ -1610,9 +1610,9 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
 
             try
             {
-                Newtonsoft.Json.Linq.JObject order = GetOrder(order_id);
+                JObject jOrder = GetOrder(order_id);
 
-                var _order = order?.ToObject<Types.Orders.GetOrder>()?.order;
+                var shopify_order = jOrder?.ToObject<Types.Orders.GetOrder>()?.order;
 
                 var fullfilments_list = this.Request<Types.Fulfillment.GetFulfillments>(String.Format("orders/{0}/fulfillments.json", order_id))?.fulfillments;
                 if (fullfilments_list?.Any() == true)
@@ -1634,7 +1634,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                     );
                 }
 
-                var line_items = _order.line_items.Where(li => li.fulfillment_status != "fulfilled" && li.fulfillable_quantity > 0);
+                var line_items = shopify_order.line_items.Where(li => li.fulfillment_status != "fulfilled" && li.fulfillable_quantity > 0);
                 if (line_items?.Any() == true)
                 {
                     var fullfillment_orders = this.Request<Types.Fulfillment.GetFulfillmentOrders>(String.Format("orders/{0}/fulfillment_orders.json", order_id));
@@ -1695,23 +1695,23 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
             {
                 foreach (var f in fullfillmets)
                 {
-                    var orderCancelCondition = new
+                    var fulfillmentCancelCondition = new
                     {
                         fulfillment = new
                         {
                             email = true
                         }
                     };
-                    var orderCancelResult = this.Request<Object>(String.Format("fulfillments/{0}/cancel.json", f.id), Method.POST, orderCancelCondition);
+                    this.Request<object>(String.Format("fulfillments/{0}/cancel.json", f.id), Method.POST, fulfillmentCancelCondition);
                 }
             }
 
-            var orderCancelCondition2 = new
+            var orderCancelCondition = new
             {
                 email = true,
                 restock = false
             };
-            var orderCancelResult2 = this.Request<Object>(String.Format("orders/{0}/cancel.json", order_id), Method.POST, orderCancelCondition2);
+            this.Request<object>(String.Format("orders/{0}/cancel.json", order_id), Method.POST, orderCancelCondition);
         }
 
         public IEnumerable<IdNamePair> GetOrderStatuses()
