@@ -45,7 +45,7 @@ namespace Shopify.Client {
             if (available >= threshold) return; // healthy, no pacing needed
 
             // Budget drained. Sleep until the bucket has refilled.
-            decimal deficit = max.Value - (decimal)available.Value;
+            decimal deficit = max.Value - available.Value;
             if (deficit <= 0) return;
             decimal refillMs = Math.Ceiling(
                 deficit / restoreRate.Value * 1000);

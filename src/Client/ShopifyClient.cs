@@ -124,7 +124,7 @@ namespace Shopify.Client
         }
         public void Test()
         {
-            var ret = Request<AccessScopes>(context.shop_url.TrimEnd('/') + "/admin/oauth/access_scopes.json");
+            Request<AccessScopes>(context.shop_url.TrimEnd('/') + "/admin/oauth/access_scopes.json");
         }
         public long CreateProduct(Product product)
         {
@@ -177,7 +177,7 @@ namespace Shopify.Client
                 }
             }
 
-            Types.Products.CreateProduct result = (Types.Products.CreateProduct)Request<Types.Products.CreateProduct>("products.json", Method.POST, condition);
+            Types.Products.CreateProduct result = Request<Types.Products.CreateProduct>("products.json", Method.POST, condition);
 
             skuMapping.RemoveAll(m => m.exists == false && string.Compare(m.sku, product.symbol, StringComparison.CurrentCultureIgnoreCase) == 0);
             skuMapping.Add(new SkuMapping(product.symbol, (long)result.product.id, (long)result.product.variants.First().id, (long)result.product.variants.First().inventory_item_id));
@@ -688,11 +688,11 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                 result.name = result.name + " - " + variant.option1;
 
             result.model = product.handle;
-            result.is_variant = product.variants.Count() > 1 ? true : false;
+            result.is_variant = product.variants.Count() > 1;
 
             result.manufacturer = product.vendor;
 
-            result.quantity = (decimal?)variant.inventory_quantity;
+            result.quantity = variant.inventory_quantity;
 
             result.Price = new Price();
             if (variant.taxable)
@@ -803,7 +803,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
 
                         pi.symbol = inventory.sku;
                         pi.id = variant.id;
-                        pi.is_variant = product.variants.Count() > 1 ? true : false;
+                        pi.is_variant = product.variants.Count() > 1;
                         if (pi.is_variant)
                         {
                             pi.parent_id = product.id;
@@ -819,7 +819,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                             pi.name = product.title;
                         }
 
-                        skuMapping.Add(new SkuMapping(inventory.sku, (long)product.id, (long)variant.id, (long)inventory.id));
+                        skuMapping.Add(new SkuMapping(inventory.sku, product.id, variant.id, inventory.id));
 
                         ret.ProductListItem.Add(pi);
                     }
@@ -1239,16 +1239,14 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                             }
                         }
 
-                        var ship_tax_line = shipping_method.tax_lines;
-
                         var shipping_tax_line = shipping_method.tax_lines.FirstOrDefault();
-                        if (ship_tax_line.Count() > 1)
+                        if (shipping_method.tax_lines.Count() > 1)
                         {
                             if (String.IsNullOrWhiteSpace(context.vat_rate_entity_name))
-                                throw new Exception("Pozycja zawiera kilka stawek podatkowych: " + String.Join(", ", ship_tax_line.Select(tl => tl.title))
+                                throw new Exception("Pozycja zawiera kilka stawek podatkowych: " + String.Join(", ", shipping_method.tax_lines.Select(tl => tl.title))
                                     + ". Ustaw wartość ShopifyVatRateEntityName.");
 
-                            shipping_tax_line = ship_tax_line.Where(tl => (tl.title ?? "").ToUpper()
+                            shipping_tax_line = shipping_method.tax_lines.Where(tl => (tl.title ?? "").ToUpper()
                                 .Contains(context.vat_rate_entity_name.ToUpper())).FirstOrDefault();
                         }
 
@@ -1522,8 +1520,7 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
 
             try
             {
-                var returnContent = response.Content;
-                result = JsonConvert.DeserializeObject<T>(returnContent);
+                result = JsonConvert.DeserializeObject<T>(response.Content);
             }
             catch (Exception ex)
             {
@@ -1661,14 +1658,14 @@ mutation InventorySet($input: InventorySetQuantitiesInput!) {
                 {
                     foreach (var f in fullfilments)
                     {
-                        var shipping_number_update = this.Request<JObject>(String.Format("fulfillments/{0}/update_tracking", f.Item1), Method.POST, f.Item2);
+                        this.Request<JObject>(String.Format("fulfillments/{0}/update_tracking", f.Item1), Method.POST, f.Item2);
 
                     }
                 }
 
                 if (create_fullfillment != null)
                 {
-                    var create_fullfillment_result = this.Request<JObject>("fulfillments.json", Method.POST, create_fullfillment);
+                    this.Request<JObject>("fulfillments.json", Method.POST, create_fullfillment);
                 }
 
             }

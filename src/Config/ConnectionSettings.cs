@@ -120,7 +120,7 @@ namespace Shopify.Config
                 Context context = this.GetBrokerContext();
 
                 // The client is disposed when the using block ends, even if Open or Test throws.
-                using (ShopifyClient client = new ShopifyClient(this.GetBrokerContext()))
+                using (ShopifyClient client = new ShopifyClient(context))
                 {
                     // Open runs before Test, and the success box appears only if both return
                     // without throwing.

@@ -8,18 +8,14 @@ namespace Shopify.Config
     {
         public static DialogResult MessageBox(Form owner, string text, string caption = null, MessageBoxIcon icon = MessageBoxIcon.Asterisk, MessageBoxButtons buttons = MessageBoxButtons.OK)
         {
-            var res = DialogResult.None;
             if (caption == null)
                 caption = owner.Text;
-            res = System.Windows.Forms.MessageBox.Show(owner, text, caption, buttons, icon);
-            return res;
+            return System.Windows.Forms.MessageBox.Show(owner, text, caption, buttons, icon);
         }
 
         public static DialogResult ErrorBox(Form owner, Exception e)
         {
-            var res = DialogResult.OK;
-            res = MessageBox(owner, e.Message, "Błąd", MessageBoxIcon.Error);
-            return res;
+            return MessageBox(owner, e.Message, "Błąd", MessageBoxIcon.Error);
         }
     }
 }

@@ -33,7 +33,7 @@ namespace Shopify.Client.Types
                 return true;
             }
             var dif = DateTime.Now - this.ts;
-            if (this.current_rate >= this.max_rate - 1 && this.max_rate > 0 && dif.TotalMilliseconds < Shopify.Client.Types.RateLimit.RateDelayMiliseconds)
+            if (this.current_rate >= this.max_rate - 1 && this.max_rate > 0 && dif.TotalMilliseconds < RateDelayMiliseconds)
                 return true;
             else
                 return false;
